@@ -124,6 +124,7 @@ namespace TALNOVIO
 		{
 			int result = 0;
 			mFileName = "Embedded Resource File";
+			mTimeStarts = DateTime.Now;
 		
 			result = InitComm(portName);
 			if (result == ERR_NONE)
@@ -165,6 +166,7 @@ namespace TALNOVIO
 		{
 			int result = 0;
 			mFileName = fileName;
+			mTimeStarts = DateTime.Now;
 
 			result = InitComm(portName);
 			if (result == ERR_NONE)
@@ -423,7 +425,7 @@ namespace TALNOVIO
 				{
 					addr--;
 					// This shift writes one byte past len, so blkout needs at least len + 1 bytes.
-					System.Buffer.BlockCopy(blkout, 1, blkout, 0, len);
+					System.Buffer.BlockCopy(blkout, 0, blkout, 1, len);
 					blkout[0] = 0xff;	// Don't programm first word
 					len++;
 				}
