@@ -15,9 +15,6 @@ public class Msp430Bsl
 	[DllImport("libc.so.6")] private static extern int unlockpt(int fd);
 	[DllImport("libc.so.6")] private static extern IntPtr ptsname(int fd);
 	[DllImport("libc.so.6")] private static extern int open(string path, int flags);
-	[DllImport("libc.so.6")] private static extern int tcgetattr(int fd, byte[] settings);
-	[DllImport("libc.so.6")] private static extern void cfmakeraw(byte[] settings);
-	[DllImport("libc.so.6")] private static extern int tcsetattr(int fd, int actions, byte[] settings);
 	[DllImport("libc.so.6")] private static extern nint read(int fd, byte[] buffer, nint count);
 	[DllImport("libc.so.6")] private static extern nint write(int fd, byte[] buffer, nint count);
 
@@ -43,10 +40,6 @@ public class Msp430Bsl
 			throw new IOException("No pseudo-terminal: error " + Marshal.GetLastWin32Error());
 		PortName = Marshal.PtrToStringAnsi(ptsname(master));
 		slave = open(PortName, O_RDWR | O_NOCTTY);
-		byte[] settings = new byte[256];
-		tcgetattr(slave, settings);
-		cfmakeraw(settings);
-		tcsetattr(slave, 0, settings);
 		Array.Fill(Flash, (byte)0xFF);
 	}
 
