@@ -294,7 +294,7 @@ namespace TALNOVIO
 				mPort.Write(ximit, 0, 1);
 				if (comWaitForData(1, 100) > 0)
 				{
-					mPort.Read(retch, 0, mPort.BytesToRead);
+					mPort.Read(retch, 0, 1);
 					if (retch[0] == DATA_ACK)
 						return ERR_NONE;
 				}

@@ -115,9 +115,16 @@ public class LoaderTests
 		Assert.True(Logged("Error in programTIText():"));
 	}
 
-	[Fact]
-	public void ADeviceThatDoesNotAnswerFailsToSynchronize()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void ADeviceThatDoesNotAnswerWithAnAckFailsToSynchronize(bool echoingLine)
 	{
+		if (echoingLine)
+		{
+			device.Echo = true;
+			device.Start();
+		}
 		int result = DownloadText("@1100\n01 02\nq\n");
 
 		Assert.Equal(Loader.ERR_COM, result);

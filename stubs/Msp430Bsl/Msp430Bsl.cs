@@ -30,6 +30,9 @@ public class Msp430Bsl
 	/// <summary>The path of the pseudo-terminal that the host opens as its serial port.</summary>
 	public string PortName { get; }
 
+	/// <summary>Set for a line that echoes the host's sync byte ahead of the device's answer.</summary>
+	public bool Echo { get; set; }
+
 	/// <summary>Raised with a line after each command is served.</summary>
 	public event Action<string> Served;
 
@@ -55,7 +58,7 @@ public class Msp430Bsl
 		{
 			if (Receive(1)[0] != SYNC)
 				continue;
-			Send(ACK);
+			Send(Echo ? new[] { SYNC, ACK } : new[] { ACK });
 			byte[] header = Receive(4);
 			byte[] frame = new byte[4 + header[2] + 2];
 			header.CopyTo(frame, 0);
@@ -111,9 +114,9 @@ public class Msp430Bsl
 		return data;
 	}
 
-	private void Send(byte value)
+	private void Send(params byte[] values)
 	{
-		write(master, new[] { value }, 1);
+		write(master, values, values.Length);
 	}
 
 	// dotnet run --project stubs/Msp430Bsl -- LINK FLASHFILE
