@@ -282,20 +282,20 @@ namespace TALNOVIO
 		private int bslSync()
 		{
 			int i;
-			byte[] ximit = new byte[1];
-			byte[] retch = new byte[1];
+			byte[] txByte = new byte[1];
+			byte[] rxByte = new byte[1];
 
 			// Each try clears the input, sends the sync byte and waits 100 ms for the ACK byte
 			// 0x90.
 			for (i = 0; i < 3; i++)
 			{
 				mPort.DiscardInBuffer();
-				ximit[0] = BSL_SYNC;
-				mPort.Write(ximit, 0, 1);
+				txByte[0] = BSL_SYNC;
+				mPort.Write(txByte, 0, 1);
 				if (comWaitForData(1, 100) > 0)
 				{
-					mPort.Read(retch, 0, 1);
-					if (retch[0] == DATA_ACK)
+					mPort.Read(rxByte, 0, 1);
+					if (rxByte[0] == DATA_ACK)
 						return ERR_NONE;
 				}
 			}
