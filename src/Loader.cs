@@ -122,7 +122,7 @@ namespace TALNOVIO
 		 */
 		public int Download(string portName, StreamReader infile)
 		{
-			int result = 0;
+			int result = ERR_NONE;
 			mFileName = "Embedded Resource File";
 			mTimeStarts = DateTime.Now;
 		
@@ -164,7 +164,7 @@ namespace TALNOVIO
 		 */
 		public int Download(string portName, string fileName)
 		{
-			int result = 0;
+			int result = ERR_NONE;
 			mFileName = fileName;
 			mTimeStarts = DateTime.Now;
 
@@ -312,17 +312,17 @@ namespace TALNOVIO
 		 */
 		public int MassErase()
 		{
-			int errMassErase = 0;
-			LogMessage("Mass Erase...", 0);	/* Mass Erase */
+			int errMassErase = ERR_NONE;
+			LogMessage("Mass Erase...", ERR_NONE);	/* Mass Erase */
 
 			// The loop runs only once, so the message for extra cycles never appears.
 			for (int i = 0; i < 1; i++)
 			{
 				if (i == 1)	/* only for additional mass erase cycles display message */
-					LogMessage("Additional mass erase cycles...", 0);
+					LogMessage("Additional mass erase cycles...", ERR_NONE);
 
 				// The mass erase command uses address 0xFF00 with 0xA506 in the length field.
-				if ((errMassErase = bslTxRx(BSL_MERAS, 0xFF00, 0xA506, null, ref blkin)) != 0)
+				if ((errMassErase = bslTxRx(BSL_MERAS, 0xFF00, 0xA506, null, ref blkin)) != ERR_NONE)
 				{
 					LogMessage("Error occurred while performing mass erase. " + errMassErase, errMassErase);
 					return signOff(errMassErase, false);
@@ -467,9 +467,9 @@ namespace TALNOVIO
 
 			// Each command is sent after a successful sync, and up to two sync attempts of three
 			// tries each are made.
-			if (bslSync() != 0)  // Not successful on first attempt?
+			if (bslSync() != ERR_NONE)  // Not successful on first attempt?
 			{
-				if (bslSync() != 0)  // Resync again
+				if (bslSync() != ERR_NONE)  // Resync again
 					return ERR_BSL_SYNC; // error=99: SYNC failed
 			}
 			
@@ -502,7 +502,7 @@ namespace TALNOVIO
 		 */
 		private int programTIText(string filename, int action)
 		{
-			int retVal = 0;
+			int retVal = ERR_NONE;
 			StreamReader fTIText = null;
 			
 			try
@@ -527,7 +527,7 @@ namespace TALNOVIO
 		 */
 		private int programTIText(StreamReader infile, int action)
 		{
-			int retVal = 0;
+			int retVal = ERR_NONE;
 			int ctr = 0;
 			int addr = 0;
 			string str = String.Empty;
@@ -585,7 +585,7 @@ namespace TALNOVIO
 							ctr = 0;
 						}
 
-						if (retVal != 0)
+						if (retVal != ERR_NONE)
 						{
 							break;
 						}
@@ -615,14 +615,14 @@ namespace TALNOVIO
 			if (passwdFile == null)
 			{
 				byte i;
-				LogMessage("Transmit standard password...", 0);
+				LogMessage("Transmit standard password...", ERR_NONE);
 			    for (i = 0; i < 32; i++)
 					blkout[i] = 0xff;
 				
 				return bslTxRx(BSL_TXPWORD, 0xffe0, 32, blkout, ref blkin);
 			}
 			// Transmit the password from file
-			LogMessage("Transmit PSW file " + passwdFile + "...", 0);
+			LogMessage("Transmit PSW file " + passwdFile + "...", ERR_NONE);
 			return programTIText(passwdFile, ACTION_PASSWD);
 		}
 
@@ -672,10 +672,10 @@ namespace TALNOVIO
 			{
 				case ERR_NONE:
 			       if ((toDo & toDoList.Program) == toDoList.Program)
-				      LogMessage("Programming completed.", 0);
+				      LogMessage("Programming completed.", ERR_NONE);
 				   else
 			       if ((toDo & toDoList.Verify) == toDoList.Verify)
-					   LogMessage("Verification successful.", 0);
+					   LogMessage("Verification successful.", ERR_NONE);
 			       break;
 				case ERR_BSL_SYNC:
 			       LogMessage("ERROR: Synchronization failed!", ERR_BSL_SYNC);		// original 99
@@ -701,7 +701,7 @@ namespace TALNOVIO
 	   comDone();
    
    	   // Any non-zero error is collapsed into ERR_COM for the caller.
-   	   if (error == 0)
+   	   if (error == ERR_NONE)
 	      return ERR_NONE;  /* 0 means no error */
 	   else
 	      return ERR_COM;   /* > 0 means some error getting the firmware into the device. */
@@ -810,7 +810,7 @@ namespace TALNOVIO
 			forcedError = 0;
 			do
 			{
-				lastError = 0;
+				lastError = ERR_NONE;
 				/* Wait for a response header */
 				if (comRxHeader(ref rxCMD, ref rxNum, timeout *  prolongFactor) == ERR_NONE)
 				{
@@ -874,7 +874,7 @@ namespace TALNOVIO
 		 */
 		private int programBlk(int addr, int len, int action)
 		{
-			int retVal = 0;
+			int retVal = ERR_NONE;
 			// A password file is sent through the password command rather than programmed into
 			// flash.
 			if ((action & ACTION_PASSWD) != 0)
@@ -887,13 +887,13 @@ namespace TALNOVIO
 				if ((toDo & toDoList.MSP430X) == toDoList.MSP430X)
 						retVal = bslTxRx(BSL_MEMOFFSET, 0, addr>>16, blkout, ref blkin);
 
-				if (retVal != 0)
+				if (retVal != ERR_NONE)
 					return retVal;
 
 				retVal = bslTxRx( BSL_TXBLK, addr, len, blkout, ref blkin);
 				LogMessage("Program starting at " + addr.ToString("X4") + ", " + len + " bytes... Error: " + retVal, retVal);
 
-				if (retVal != 0)
+				if (retVal != ERR_NONE)
 					return retVal;
 				if ((toDo & toDoList.MSP430X) == toDoList.MSP430X)
 				{
