@@ -709,8 +709,6 @@ namespace TALNOVIO
 
 	private int comDone()
 	{
-		int retVal = ERR_NONE;
-
 		if (mPort.IsOpen == true)
 		{
 			mPort.DiscardInBuffer();
@@ -718,7 +716,7 @@ namespace TALNOVIO
 			mPort.Close();
 		}
 
-		return retVal;
+		return ERR_NONE;
 	}
 
 		private int comRxFrame(ref byte rxHeader, ref byte rxNum)
@@ -736,12 +734,10 @@ namespace TALNOVIO
 				// other frame is rejected as a checksum failure.
 				if (rxFrame[1]==0 && rxFrame[2]==rxFrame[3])
 				{ 
-					int expSize;
 					byte len = rxFrame[2];
 					// The extra 2 bytes are the checksum that follows the data.
 					expected = len + 2;
-					expSize = comWaitForData(expected, timeout);
-					if (expSize >= expected)
+					if (comWaitForData(expected, timeout) >= expected)
 					{
 						mPort.Read(rxFrame, 4, expected); // receive frame data and CRC
 						// The checksum covers the 4 header bytes plus the data; its low byte comes
